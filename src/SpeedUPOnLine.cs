@@ -49,10 +49,10 @@ namespace UPmagoAPI
             // aggiorno lo stato della request
             Request.Response = new UPResponse();
             Request.Response.date = DateTime.Now;
-            // Cuts the millisecond part off the start time, so 10:15:30.457 is stored as
+            // Cuts the fraction of a second off the start time, so 10:15:30.457 is stored as
             // 10:15:30.000. The same rounding is used for every end time below, so start and end
             // values compare at the same precision.
-            Request.Response.date = Request.Response.date.Value.AddMilliseconds(-Request.Response.date.Value.Millisecond);
+            Request.Response.date = Request.Response.date.Value.AddTicks(-(Request.Response.date.Value.Ticks % TimeSpan.TicksPerSecond));
             // controllo delle condizioni di failonfile e failonfilemiss
             if ((Request.Job is not null) && !String.IsNullOrWhiteSpace(Request.Job.failonfile) && File.Exists(Request.Job.failonfile))
             {
@@ -73,7 +73,7 @@ namespace UPmagoAPI
                 StringBuilder sb = new StringBuilder(50);
                 // Same skip logic as above, but triggered when the expected file is absent. A
                 // blank failonfilemiss disables the check.
-                sb.AppendFormat(UPTranslate.failOnFileMiss(Request.Job.failonfilemiss));
+                sb.Append(UPTranslate.failOnFileMiss(Request.Job.failonfilemiss));
                 //aggiornamento response
                 Request.Response.message = sb.ToString();
                 if (!m_Verbose) { sb.AppendLine(); sb.Append(Request.GetLogDescription()); }
@@ -144,7 +144,7 @@ namespace UPmagoAPI
                             Request.Response.enddate = DateTime.Now;
                             // The end time is recorded only once a non-empty body has arrived. The
                             // failure paths set it separately before returning false.
-                            Request.Response.enddate = Request.Response.enddate.Value.AddMilliseconds(-Request.Response.enddate.Value.Millisecond);
+                            Request.Response.enddate = Request.Response.enddate.Value.AddTicks(-(Request.Response.enddate.Value.Ticks % TimeSpan.TicksPerSecond));
                             // recupero il risultato del metodo di gestione
                             SpeedUPWebDoRequest result = JsonConvert.DeserializeObject<SpeedUPWebDoRequest>(readTask.Result);
                             // If the body deserializes to null, only enddate is updated and the
@@ -202,7 +202,7 @@ namespace UPmagoAPI
                         // A non-success HTTP status is logged with the full endpoint URL and the
                         // function namespace so the failed call can be identified, then the method
                         // returns false.
-                        Request.Response.enddate = Request.Response.enddate.Value.AddMilliseconds(-Request.Response.enddate.Value.Millisecond);
+                        Request.Response.enddate = Request.Response.enddate.Value.AddTicks(-(Request.Response.enddate.Value.Ticks % TimeSpan.TicksPerSecond));
                         // log
                         K2ServiceLog.LogAPINotCompleted(m_ServiceLog, m_Logger, this.GetType().Name, "DoRequest",
                                                         task.Result,
@@ -218,7 +218,7 @@ namespace UPmagoAPI
                     Request.Response.enddate = DateTime.Now;
                     // Any exception, including a timeout, a transport error or a JSON parse error,
                     // ends the request with an end time and a false result.
-                    Request.Response.enddate = Request.Response.enddate.Value.AddMilliseconds(-Request.Response.enddate.Value.Millisecond);
+                    Request.Response.enddate = Request.Response.enddate.Value.AddTicks(-(Request.Response.enddate.Value.Ticks % TimeSpan.TicksPerSecond));
                     // log exception generica
                     K2ServiceLog.LogException(m_ServiceLog, m_Logger, this.GetType().Name, "DoRequest", ex);
                     // esco con errore
