@@ -180,7 +180,7 @@ namespace UPmagoAPI.Tests
 
             Assert.Null(Online().QueryView(new SpeedUPWebQueryViewArgs { ViewName = "Items" }, m_Authorization, m_ServerInfo));
 
-            Assert.Contains("Error SpeedUPOnLine.QueryView: " , ServiceLog);
+            Assert.Contains("Error SpeedUPOnLine.QueryView: ", ServiceLog);
             Assert.Contains(Logged, ServiceLog);
         }
     }
