@@ -84,7 +84,7 @@ namespace UPmagoAPI
             {
                 // A new client is built on every call, so the headers set below apply only to this
                 // request.
-                HttpClient rest = new HttpClient();
+                using HttpClient rest = new HttpClient();
                 // configurazione webservice
                 rest.BaseAddress = m_WebService.Url();
                 rest.Timeout = m_WebService.Timeout();
@@ -239,7 +239,7 @@ namespace UPmagoAPI
         {
             // Unlike DoRequest, QueryView never signals failure through its return value. Every
             // failure path only logs and returns the current value of result.
-            HttpClient rest = new HttpClient();
+            using HttpClient rest = new HttpClient();
             // configurazione webservice
             rest.BaseAddress = m_WebService.Url();
             rest.Timeout = m_WebService.Timeout();
@@ -283,16 +283,16 @@ namespace UPmagoAPI
                         // trasformazione xml
                         if ((wResult is not null) && !String.IsNullOrWhiteSpace(wResult.XmlData))
                         {
-                            result = new XmlDocument();
-                            // The document is created before parsing. If LoadXml throws, the catch
-                            // logs the exception and the empty document is returned instead of
-                            // null.
-                            result.LoadXml(wResult.XmlData);
+                            XmlDocument xmlDoc = new XmlDocument();
+                            // The document is kept in result only once parsed. If LoadXml throws,
+                            // the catch logs the exception and null is returned.
+                            xmlDoc.LoadXml(wResult.XmlData);
+                            result = xmlDoc;
                         }
                         // verifica del risultato
-                        if (!wResult.retVal.HasValue || (!wResult.retVal.Value || !String.IsNullOrWhiteSpace(wResult.ErrorMessage)))
+                        if ((wResult is null) || !wResult.retVal.HasValue || (!wResult.retVal.Value || !String.IsNullOrWhiteSpace(wResult.ErrorMessage)))
                         {
-                            K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "QueryView", wResult.ErrorMessage);
+                            K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "QueryView", wResult?.ErrorMessage);
                         }
                     }
                 }
@@ -324,7 +324,7 @@ namespace UPmagoAPI
         {
             // Same flow as QueryView, but it targets the remote function component through its own
             // ns value.
-            HttpClient rest = new HttpClient();
+            using HttpClient rest = new HttpClient();
             // configurazione webservice
             rest.BaseAddress = m_WebService.Url();
             rest.Timeout = m_WebService.Timeout();
@@ -368,15 +368,16 @@ namespace UPmagoAPI
                         // trasformazione xml
                         if ((wResult is not null) && !String.IsNullOrWhiteSpace(wResult.XmlData))
                         {
-                            result = new XmlDocument();
-                            // As in QueryView, a parse failure leaves an empty document in result,
-                            // and that empty document is returned after the exception is logged.
-                            result.LoadXml(wResult.XmlData);
+                            XmlDocument xmlDoc = new XmlDocument();
+                            // As in QueryView, a parse failure leaves result null, and null is
+                            // returned after the exception is logged.
+                            xmlDoc.LoadXml(wResult.XmlData);
+                            result = xmlDoc;
                         }
                         // verifica del risultato
-                        if (!wResult.retVal.HasValue || (!wResult.retVal.Value || !String.IsNullOrWhiteSpace(wResult.ErrorMessage)))
+                        if ((wResult is null) || !wResult.retVal.HasValue || (!wResult.retVal.Value || !String.IsNullOrWhiteSpace(wResult.ErrorMessage)))
                         {
-                            K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "QueryFunction", wResult.ErrorMessage);
+                            K2ServiceLog.LogError(m_ServiceLog, m_Logger, this.GetType().Name, "QueryFunction", wResult?.ErrorMessage);
                         }
                     }
                 }
