@@ -11,7 +11,7 @@ using System.IO;
 
 namespace UPmagoAPI
 {
-    /// <summary>Classe di gestione dei requests in modalitа Online tramite Web Service Rest HTTP API.</summary>
+    /// <summary>Classe di gestione dei requests in modalità Online tramite Web Service Rest HTTP API.</summary>
     /// <revision>
     /// <date value="20260210"/>
     /// <version value="1.0.0.1"/>
@@ -38,7 +38,7 @@ namespace UPmagoAPI
         }
         #endregion
 
-        /// <summary>Gestione del singolo request in modalitа online</summary>
+        /// <summary>Gestione del singolo request in modalità online</summary>
         /// <param name="Request">Request da gestire</param>
         /// <param name="Authorization">Authorization header per chiamata API Mago</param>
         /// <param name="Server">Server header per chiamata API Mago</param>
