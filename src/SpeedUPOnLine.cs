@@ -62,7 +62,7 @@ namespace UPmagoAPI
                 Request.Response.message = sb.ToString();
                 // The request description is added only after the response message has been
                 // copied. This way it reaches the log but never the response. It is added only
-                // when not verbose, since verbose mode presumably logs the request elsewhere.
+                // when not verbose.
                 if (!m_Verbose) { sb.AppendLine(); sb.Append(Request.GetLogDescription()); }
                 // log
                 K2ServiceLog.LogWarning(m_ServiceLog, m_Logger, this.GetType().Name, "DoRequest", sb.ToString());
